@@ -16,6 +16,7 @@ namespace brarenex.pipe
         private readonly object _lock = new object();
         private List<PipeServer> _serverPipeList;
         private ClientConnectionInfo _appRegistration;
+        private PipeServer _waitingPipe;
         private readonly string _pipeName;
 
         public Server(string pipeName)
@@ -53,7 +54,16 @@ namespace brarenex.pipe
 
         public void Stop()
         {
-
+            if (!IsEnabled)
+                return;
+            IsEnabled = false;
+            lock (_lock)
+            {
+                _waitingPipe?.Close();
+                foreach (var s in _serverPipeList)
+                    s.Close();
+                _serverPipeList.Clear();
+            }
         }
 
         private void CreateServer()
@@ -61,10 +71,13 @@ namespace brarenex.pipe
             try
             {
                 var serverPipe = new PipeServer(_pipeName, 0);
+                _waitingPipe = serverPipe;
 
                 serverPipe.DataReceived += (sender, args) =>
                 {
-                    var header = Packet.GetHeader(args.HeaderBytes, _appRegistration);
+                    IPacketHeader header;
+                    lock (_lock)
+                        header = Packet.GetHeader(args.HeaderBytes, _appRegistration);
                     PacketReceive?.Invoke(this, new PacketEventArgs(args.HeaderBytes.Length + args.DataBytes.Length, ((PipeServer)sender).ConnectionInfoData, header));
                     if (header.PacketType == PacketType.Registration
                         && header.Category == Category.Setting)
@@ -86,7 +99,8 @@ namespace brarenex.pipe
                         }
                     }
                     else 
-                        Send(header, args.HeaderBytes, args.DataBytes, serverPipe.ConnectionInfoData.ConnectionId);
+                        lock (_lock)
+                            Send(header, args.HeaderBytes, args.DataBytes, serverPipe.ConnectionInfoData.ConnectionId);
                 };
 
                 serverPipe.Connected += (sender, args) =>
@@ -115,6 +129,8 @@ namespace brarenex.pipe
                 {
                     PipeError?.Invoke(this, serverPipe.ConnectionInfoData.ConnectionName + args);
                 };
+
+                serverPipe.WaitForConnection();
             }
             catch (Exception ex)
             {
@@ -246,15 +262,20 @@ namespace brarenex.pipe
               (int)System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances, 
                 System.IO.Pipes.PipeTransmissionMode.Byte,
                 System.IO.Pipes.PipeOptions.WriteThrough | System.IO.Pipes.PipeOptions.Asynchronous,
-                0, 0, ps);
+                0, 0, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
 
             _source = new System.Threading.CancellationTokenSource();
+        }
 
+        public void WaitForConnection()
+        {
             _pipeStream.BeginWaitForConnection(PipeConnected, null);
         }
 
         protected void PipeConnected(IAsyncResult ar)
         {
+            if (_source.IsCancellationRequested)
+                return;
             // client connected successfully
             _pipeStream.EndWaitForConnection(ar);
             System.Threading.Thread.Sleep(50);
@@ -280,8 +301,8 @@ namespace brarenex.pipe
                     return null;
                 }
 
-                _bufferCount++;
-                return ((System.IO.Stream)_pipeStream).WriteAsync(bytes, 0, bytes.Length).ContinueWith((t) => { return _bufferCount--; });
+                System.Threading.Interlocked.Increment(ref _bufferCount);
+                return ((System.IO.Stream)_pipeStream).WriteAsync(bytes, 0, bytes.Length).ContinueWith((t) => { return System.Threading.Interlocked.Decrement(ref _bufferCount); });
             }
             catch (Exception e)
             {
@@ -371,7 +392,9 @@ namespace brarenex.pipe
 
             try
             {
-                if (_pipeStream.IsConnected)
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                    System.Threading.SpinWait.SpinUntil(() => _bufferCount <= 0);
+                else if (_pipeStream.IsConnected)
                     _pipeStream.WaitForPipeDrain();
                 _source.Cancel();
                 _pipeStream.Close();
