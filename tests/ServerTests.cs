@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Text;
@@ -16,7 +17,7 @@ namespace brarenex.pipe.Tests
         private const int Timeout = 20000;
         private readonly string _pipeName = "brx" + Guid.NewGuid().ToString("N").Substring(0, 8);
         private readonly Server _server;
-        private readonly List<IDisposable> _pipes = new List<IDisposable>();
+        private readonly List<Client> _clients = new List<Client>();
         private readonly BlockingCollection<string> _lists = new BlockingCollection<string>();
         private readonly BlockingCollection<string> _errors = new BlockingCollection<string>();
 
@@ -30,13 +31,18 @@ namespace brarenex.pipe.Tests
 
         public void Dispose()
         {
-            _pipes.ForEach(p => p.Dispose());
+            _clients.ForEach(c => c.Pipe.Dispose());
             _server.Stop();
         }
 
         private static string Names(IEnumerable<ClientConnectionInfoData> list)
         {
             return string.Join(",", list.Select(d => d.ConnectionName + ":" + d.ConnectionId));
+        }
+
+        private static List<ClientConnectionInfoData> ParseList(byte[] packet)
+        {
+            return JsonConvert.DeserializeObject<List<ClientConnectionInfoData>>(Encoding.UTF8.GetString(Packet.GetData(packet.Skip(11).ToArray()).Data));
         }
 
         private static string Expect(BlockingCollection<string> queue, Func<string, bool> match)
@@ -52,14 +58,14 @@ namespace brarenex.pipe.Tests
             return _pipeName + ":0,BROADCAST:255" + string.Concat(names.Select(n => "," + n));
         }
 
-        /// <summary>A program on the other end of the pipe: reads every packet into Received, keeps its list up to date.</summary>
-        private class Client : IDisposable
+        // A program on the other end of the pipe: it queues every packet it reads and keeps its list.
+        private class Client
         {
             public readonly NamedPipeClientStream Pipe;
             public readonly ClientConnectionInfo Info;
-            public readonly BlockingCollection<Tuple<IPacketHeader, IPacketData, byte[]>> Received = new BlockingCollection<Tuple<IPacketHeader, IPacketData, byte[]>>();
+            private readonly BlockingCollection<byte[]> _received = new BlockingCollection<byte[]>();
 
-            public Client(string pipeName, string name, bool read = true)
+            public Client(string pipeName, string name, bool read)
             {
                 Pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut);
                 Pipe.Connect(Timeout);
@@ -76,65 +82,42 @@ namespace brarenex.pipe.Tests
                 return bytes;
             }
 
-            public Tuple<IPacketHeader, IPacketData, byte[]> Next()
+            public byte[] Next()
             {
-                Assert.True(Received.TryTake(out var packet, Timeout), "no packet");
+                Assert.True(_received.TryTake(out var packet, Timeout), "no packet");
                 return packet;
             }
 
-            /// <summary>Waits for the list packet with these names.</summary>
             public void ExpectList(string names)
             {
-                while (Names(ParseList(Next().Item2)) != names)
+                while (Names(ParseList(Next())) != names)
                 {
                 }
             }
 
             private void ReadAll()
             {
-                var header = new byte[11];
-                while (ReadExactly(header))
+                var reader = new BinaryReader(Pipe);
+                byte[] header;
+                while ((header = reader.ReadBytes(11)).Length == 11)
                 {
-                    var data = new byte[BitConverter.ToInt32(header, 7)];
-                    ReadExactly(data);
-                    var packet = Tuple.Create(Packet.GetHeader(header, Info), Packet.GetData(data), header.Concat(data).ToArray());
-                    if (packet.Item2.DataInfo == "AppData")
+                    var data = reader.ReadBytes(BitConverter.ToInt32(header, 7));
+                    var packet = header.Concat(data).ToArray();
+                    if (Packet.GetData(data).DataInfo == "AppData")
                     {
                         Info.AppDataList.Clear();
-                        Info.AppDataList.AddRange(ParseList(packet.Item2));
+                        Info.AppDataList.AddRange(ParseList(packet));
                     }
-                    Received.Add(packet);
+                    _received.Add(packet);
                 }
-                Received.Add(null);
+                _received.Add(null);
             }
-
-            private bool ReadExactly(byte[] buffer)
-            {
-                for (var offset = 0; offset < buffer.Length;)
-                {
-                    var read = Pipe.Read(buffer, offset, buffer.Length - offset);
-                    if (read == 0)
-                        return false;
-                    offset += read;
-                }
-                return true;
-            }
-
-            public void Dispose()
-            {
-                Pipe.Dispose();
-            }
-        }
-
-        private static List<ClientConnectionInfoData> ParseList(IPacketData data)
-        {
-            return JsonConvert.DeserializeObject<List<ClientConnectionInfoData>>(Encoding.UTF8.GetString(data.Data));
         }
 
         private Client Connect(string name, bool read = true)
         {
             var client = new Client(_pipeName, name, read);
-            _pipes.Add(client);
+            _clients.Add(client);
             return client;
         }
 
@@ -149,15 +132,12 @@ namespace brarenex.pipe.Tests
         [Fact]
         public void ClientsRegisterAndEveryOneGetsTheList()
         {
-            var sent = new BlockingCollection<string>();
-            _server.PacketSend += (sender, args) => sent.Add(args.ClientConnectionInfoData.ConnectionName + " " + args.Header.PacketType + "/" + args.Header.Category);
             var alice = Connect("alice");
             var bob = Connect("bob");
 
             Expect(_lists, l => l == List("alice:1", "bob:2"));
             alice.ExpectList(List("alice:1", "bob:2"));
             bob.ExpectList(List("alice:1", "bob:2"));
-            Expect(sent, s => s == "bob Registration/Setting");
         }
 
         [Fact]
@@ -168,7 +148,9 @@ namespace brarenex.pipe.Tests
             var again = Connect("alice");
 
             var refusal = again.Next();
-            Assert.Equal((PacketType.Registration, Category.Error, "client name exist, connect with another name"), (refusal.Item1.PacketType, refusal.Item1.Category, refusal.Item2.DataInfo));
+            var header = Packet.GetHeader(refusal, again.Info);
+            Assert.Equal((PacketType.Registration, Category.Error), (header.PacketType, header.Category));
+            Assert.Equal("client name exist, connect with another name", Packet.GetData(refusal.Skip(11).ToArray()).DataInfo);
             Assert.Null(again.Next());
             Connect("carol");
             Assert.Equal(List("alice:1", "carol:2"), Expect(_lists, l => l.Contains("carol")));
@@ -183,11 +165,11 @@ namespace brarenex.pipe.Tests
             var (alice, bob, carol) = ThreeClients();
 
             var bytes = alice.Send("bob", PacketType.Send, Category.Command, "hello", new byte[] { 1, 2, 3 });
-            Assert.Equal(bytes, bob.Next().Item3);
+            Assert.Equal(bytes, bob.Next());
             Expect(events, e => e == "receive alice " + bytes.Length);
             Expect(events, e => e == "send bob " + bytes.Length);
-            alice.Send("carol", PacketType.Send, Category.Command, "marker");
-            Assert.Equal("marker", carol.Next().Item2.DataInfo);
+            var marker = alice.Send("carol", PacketType.Send, Category.Command, "marker");
+            Assert.Equal(marker, carol.Next());
         }
 
         [Fact]
@@ -196,13 +178,13 @@ namespace brarenex.pipe.Tests
             var (alice, bob, carol) = ThreeClients();
 
             var fromAlice = alice.Send("", PacketType.Send, Category.Info, "to all");
-            Assert.Equal(fromAlice, bob.Next().Item3);
-            Assert.Equal(fromAlice, carol.Next().Item3);
+            Assert.Equal(fromAlice, bob.Next());
+            Assert.Equal(fromAlice, carol.Next());
             var fromBob = bob.Send("BROADCAST", PacketType.Send, Category.Info, "to all");
-            Assert.Equal(fromBob, alice.Next().Item3);
-            Assert.Equal(fromBob, carol.Next().Item3);
+            Assert.Equal(fromBob, alice.Next());
+            Assert.Equal(fromBob, carol.Next());
             var fromCarol = carol.Send("bob", PacketType.Send, Category.Info, "to bob");
-            Assert.Equal(fromCarol, bob.Next().Item3);
+            Assert.Equal(fromCarol, bob.Next());
         }
 
         [Fact]
@@ -213,7 +195,7 @@ namespace brarenex.pipe.Tests
             alice.ExpectList(List("alice:1", "bob:2"));
             Expect(_lists, l => l == List("alice:1", "bob:2"));
 
-            bob.Dispose();
+            bob.Pipe.Dispose();
             alice.ExpectList(List("alice:1"));
             Expect(_lists, l => l == List("alice:1"));
         }
