@@ -83,6 +83,7 @@ namespace brarenex.pipe
                         && header.Category == Category.Setting)
                     {
                         var registration = Packet.GetData(args.DataBytes);
+                        var refused = false;
                         lock (_lock)
                         {
                             if (_serverPipeList.All(ss => ss.ConnectionInfoData.ConnectionName != registration.DataInfo))
@@ -93,10 +94,12 @@ namespace brarenex.pipe
                             else
                             {
                                 serverPipe.WriteBytes(Packet.GetBytes(_appRegistration, header.IdSender, PacketType.Registration, Category.Error, "client name exist, connect with another name"));
-                                serverPipe.Close();
                                 _serverPipeList.Remove(serverPipe);
+                                refused = true;
                             }
                         }
+                        if (refused)
+                            serverPipe.Close();
                     }
                     else 
                         lock (_lock)
@@ -135,6 +138,7 @@ namespace brarenex.pipe
             catch (Exception ex)
             {
                 Console.WriteLine(ex);
+                PipeError?.Invoke(this, "create " + ex.Message);
             }
         }
 
@@ -254,9 +258,14 @@ namespace brarenex.pipe
             var ps = new System.IO.Pipes.PipeSecurity();
             ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(
                 new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.WorldSid, null),
-                System.IO.Pipes.PipeAccessRights.ReadWrite |
-                System.IO.Pipes.PipeAccessRights.CreateNewInstance,
+                System.IO.Pipes.PipeAccessRights.ReadWrite,
                 System.Security.AccessControl.AccessControlType.Allow));
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                ps.AddAccessRule(new System.IO.Pipes.PipeAccessRule(
+                    System.Security.Principal.WindowsIdentity.GetCurrent().User,
+                    System.IO.Pipes.PipeAccessRights.ReadWrite |
+                    System.IO.Pipes.PipeAccessRights.CreateNewInstance,
+                    System.Security.AccessControl.AccessControlType.Allow));
 
             _pipeStream = new System.IO.Pipes.NamedPipeServerStream(pipeName, System.IO.Pipes.PipeDirection.InOut,
               (int)System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances, 
