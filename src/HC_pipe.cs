@@ -78,7 +78,7 @@ namespace brarenex.pipe
                     IPacketHeader header;
                     lock (_lock)
                         header = Packet.GetHeader(args.HeaderBytes, _appRegistration);
-                    PacketReceive?.Invoke(this, new PacketEventArgs(args.HeaderBytes.Length + args.DataBytes.Length, ((PipeServer)sender).ConnectionInfoData, header));
+                    PacketReceive?.Invoke(this, new PacketEventArgs(args.HeaderBytes.Length + args.DataBytes.Length, serverPipe.ConnectionInfoData, header));
                     if (header.PacketType == PacketType.Registration
                         && header.Category == Category.Setting)
                     {
@@ -88,7 +88,7 @@ namespace brarenex.pipe
                         {
                             if (_serverPipeList.All(ss => ss.ConnectionInfoData.ConnectionName != registration.DataInfo))
                             {
-                                ((PipeServer)sender).ConnectionInfoData.ConnectionName = registration.DataInfo;
+                                serverPipe.ConnectionInfoData.ConnectionName = registration.DataInfo;
                                 UpdateConnectionInfoDataList();
                             }
                             else
@@ -160,11 +160,7 @@ namespace brarenex.pipe
             _appRegistration.AppDataList.Clear();
             _appRegistration.AppDataList.Add(_appRegistration.ThisAppData);
 
-            var d = new ClientConnectionInfoData();
-            d.ConnectionName = "BROADCAST";
-            d.ConnectionId = 255;
-
-            _appRegistration.AppDataList.Add(d);
+            _appRegistration.AppDataList.Add(new ClientConnectionInfoData { ConnectionName = "BROADCAST", ConnectionId = 255 });
 
             foreach (var s in _serverPipeList.Select(s => s.ConnectionInfoData))
                 _appRegistration.AppDataList.Add(s);
@@ -174,7 +170,7 @@ namespace brarenex.pipe
             var newPack = new Packet("", PacketType.Registration, Category.Setting, "AppData", DataType.Json, AppDataToBytes(_appRegistration.AppDataList));
             foreach (var s in _serverPipeList)
             {
-                newPack.IdSender = this._pipeName;
+                newPack.IdSender = _pipeName;
                 s.WriteBytes(newPack.GetBytes(_appRegistration));
                 PacketSend?.Invoke(this, new PacketEventArgs(newPack.DataLength + 11, s.ConnectionInfoData, newPack));
             }
@@ -268,7 +264,7 @@ namespace brarenex.pipe
                     System.Security.AccessControl.AccessControlType.Allow));
 
             _pipeStream = new System.IO.Pipes.NamedPipeServerStream(pipeName, System.IO.Pipes.PipeDirection.InOut,
-              (int)System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances, 
+              System.IO.Pipes.NamedPipeServerStream.MaxAllowedServerInstances, 
                 System.IO.Pipes.PipeTransmissionMode.Byte,
                 System.IO.Pipes.PipeOptions.WriteThrough | System.IO.Pipes.PipeOptions.Asynchronous,
                 0, 0, Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
@@ -311,7 +307,7 @@ namespace brarenex.pipe
                 }
 
                 System.Threading.Interlocked.Increment(ref _bufferCount);
-                return ((System.IO.Stream)_pipeStream).WriteAsync(bytes, 0, bytes.Length).ContinueWith((t) => { return System.Threading.Interlocked.Decrement(ref _bufferCount); });
+                return _pipeStream.WriteAsync(bytes, 0, bytes.Length).ContinueWith((t) => { return System.Threading.Interlocked.Decrement(ref _bufferCount); });
             }
             catch (Exception e)
             {
