@@ -86,7 +86,7 @@ namespace brarenex.pipe
                         var refused = false;
                         lock (_lock)
                         {
-                            if (_serverPipeList.All(ss => ss.ConnectionInfoData.ConnectionName != registration.DataInfo))
+                            if (_serverPipeList.All(s => s.ConnectionInfoData.ConnectionName != registration.DataInfo))
                             {
                                 serverPipe.ConnectionInfoData.ConnectionName = registration.DataInfo;
                                 UpdateConnectionInfoDataList();
@@ -200,11 +200,11 @@ namespace brarenex.pipe
 
                 return;
             }
-            var ss = _serverPipeList.FirstOrDefault(s => s.ConnectionInfoData.ConnectionName == header.IdReceiver);
-            if (ss != null)
+            var receiverPipe = _serverPipeList.FirstOrDefault(s => s.ConnectionInfoData.ConnectionName == header.IdReceiver);
+            if (receiverPipe != null)
             {
-                PacketSend?.Invoke(this, new PacketEventArgs(headerBytes.Length + packDataBytes.Length, ss.ConnectionInfoData, header));
-                ss.WriteBytes(Combine(headerBytes, packDataBytes));
+                PacketSend?.Invoke(this, new PacketEventArgs(headerBytes.Length + packDataBytes.Length, receiverPipe.ConnectionInfoData, header));
+                receiverPipe.WriteBytes(Combine(headerBytes, packDataBytes));
             }
         }
 
